@@ -97,7 +97,7 @@ namespace NivalisDishQueue
         {
             try
             {
-                if (DishQueuePlugin.Mode.Value != PickupMode.Queue)
+                if (DishQueuePlugin.Mode.Value != PickupMode.Stack)
                 {
                     // Any other mode: let go of whatever was stacked.
                     if (Stacked.Count > 0)
@@ -143,7 +143,7 @@ namespace NivalisDishQueue
             if (mode == PickupMode.Off) return false;
             var hands = LocalHands();
             if (hands == null || !hands.IsHoldingTray) return false;
-            if (mode == PickupMode.Queue && Stacked.Count >= DishQueuePlugin.MaxExtraDishes.Value) return false;
+            if (mode == PickupMode.Stack && Stacked.Count >= DishQueuePlugin.MaxExtraDishes.Value) return false;
             if (Reject(meal) != null) return false;
             return true;
         }
@@ -187,7 +187,7 @@ namespace NivalisDishQueue
         /// </summary>
         internal bool BeforePickup(MealView view)
         {
-            if (DishQueuePlugin.Mode.Value != PickupMode.Queue) return true;
+            if (DishQueuePlugin.Mode.Value != PickupMode.Stack) return true;
             var hands = LocalHands();
             if (hands == null || !hands.IsHoldingTray) return true;
             if (IsStacked(view)) return false;
@@ -527,7 +527,7 @@ namespace NivalisDishQueue
         /// </summary>
         internal void OnServeQuery(AgentGhost customer, ref bool result)
         {
-            if (DishQueuePlugin.Mode.Value != PickupMode.Queue || result || customer == null || Stacked.Count == 0) return;
+            if (DishQueuePlugin.Mode.Value != PickupMode.Stack || result || customer == null || Stacked.Count == 0) return;
             if (Time.unscaledTime < nextSwapAllowed) return;
             var i = -1;
             for (var k = 0; k < Stacked.Count; k++)
@@ -739,6 +739,17 @@ namespace NivalisDishQueue
             if (Singleton<PlayerManager>.InstanceExist(out pm) && pm.LocalPlayer != null && pm.LocalPlayer.Character != null)
                 c.View.transform.SetParent(pm.LocalPlayer.Character.transform, true);
             c.Prepared = true;
+        }
+
+        // Undo Prepare: the colliders and the rigidbody as they were.
+        void Release(Carried c)
+        {
+            if (!c.Prepared) return;
+            for (var i = 0; i < c.Colliders.Length; i++)
+                c.Colliders[i].enabled = c.ColliderWasEnabled[i];
+            var rb = c.HadBody ? c.View.GetComponent<Rigidbody>() : null;
+            if (rb != null) rb.isKinematic = c.WasKinematic;
+            c.Prepared = false;
         }
 
         /// <summary>Align the stacked dishes with the tray every frame.</summary>

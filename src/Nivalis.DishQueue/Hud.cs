@@ -49,14 +49,14 @@ internal static class Hud
         float s = Mathf.Clamp(DishQueuePlugin.HudScale.Value * Screen.height / 1080f, 0.6f, 3f);
         EnsureStyles(s);
         var mode = DishQueuePlugin.Mode.Value;
-        Color accent = mode == PickupMode.Queue ? AccentQueue : AccentOff;
+        Color accent = mode == PickupMode.Stack ? AccentQueue : AccentOff;
 
         if (!GameHud.UseClassic)
         {
             return;
         }
 
-        bool targetPanel = DishQueuePlugin.ShowHud.Value && mode == PickupMode.Queue &&
+        bool targetPanel = DishQueuePlugin.ShowHud.Value && mode == PickupMode.Stack &&
                            (r.HeldLabel != null || r.Stacked.Count > 0);
         panelAlpha = Mathf.MoveTowards(panelAlpha, targetPanel ? 1f : 0f, dt * 6f);
         if (panelAlpha > 0.01f)

@@ -187,7 +187,7 @@ internal static class Patches
     [HarmonyPatch(typeof(MealView), nameof(MealView.HasServeTaskForCustomer))]
     private static class ServeMatch
     {
-        private static void Postfix(Ai.AgentGhost customer, ref bool __result)
+        private static void Postfix(Nivalis.GhostSystem.Ai.AgentGhost customer, ref bool __result)
         {
             try
             {
@@ -248,7 +248,7 @@ internal static class Patches
                     return;
                 }
 
-                if (!DishQueuePlugin.FastTrayAnimations.Value || DishQueuePlugin.Mode.Value != PickupMode.Queue)
+                if (!DishQueuePlugin.FastTrayAnimations.Value || DishQueuePlugin.Mode.Value != PickupMode.Stack)
                 {
                     return;
                 }

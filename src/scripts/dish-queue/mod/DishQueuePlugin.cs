@@ -57,3 +57,15 @@ public class DishQueuePlugin : BasePlugin
         Log.LogInfo($"{Name} {Version} loaded. Mode={Mode.Value} MaxExtraDishes={MaxExtraDishes.Value}");
     }
 }
+
+public enum PickupMode
+{
+    Off,
+    Stack,
+}
+
+public enum HudStyleOption
+{
+    Game,
+    Classic,
+}
