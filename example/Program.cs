@@ -26,8 +26,7 @@ while ((line = Console.ReadLine()) != null)
     switch (words[0])
     {
         case "pick":
-            Console.WriteLine("the game offers the pickup of dish " + n + ": " + (Shift.Dishes[(int)n - 1].CanInteract() ? "yes" : "no"));
-            Shift.Pick((int)n);
+            Console.WriteLine("the game offered the pickup of dish " + n + ": " + (Shift.Pick((int)n) ? "yes" : "no"));
             break;
         case "serve":
             Shift.Serve((int)n);
