@@ -50,9 +50,10 @@ while ((line = Console.ReadLine()) != null)
             for (var i = 0; i < Shift.Dishes.Count; i++)
             {
                 var dish = Shift.Dishes[i];
-                var bounds = dish.GetComponent<Renderer>().bounds;
-                var parent = dish.transform.parent;
-                var where = dish.gameObject == null ? "gone"
+                var gone = dish == null;
+                var bounds = gone ? default : dish.GetComponent<Renderer>().bounds;
+                var parent = gone ? null : dish.transform.parent;
+                var where = gone ? "gone"
                     : parent == Shift.Hands.tray.transform ? "in hand"
                     : parent != null && parent.GetComponent<PlayerCharacter>() != null ? "stacked"
                     : "elsewhere";

@@ -654,12 +654,13 @@ namespace NivalisDishQueue
             for (var i = Stacked.Count - 1; i >= 0; i--)
             {
                 var s = Stacked[i];
-                var gone = s.View == null || s.View.gameObject == null;
+                // A dish stacked without its model (View never set) is not gone.
+                var gone = s.View is not null && (s.View == null || s.View.gameObject == null);
                 var obsolete = false;
                 try { obsolete = s.Task == null || s.Task.IsObsolete; } catch { }
                 if (!gone && !obsolete) continue;
                 Stacked.RemoveAt(i);
-                if (!gone)
+                if (!gone && s.View != null)
                 {
                     Release(s);
                     s.View.transform.SetParent(null, true);

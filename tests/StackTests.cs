@@ -199,6 +199,28 @@ public class StackTests
     }
 
     [Fact]
+    public void A_dish_stacked_without_its_model_keeps_its_job()
+    {
+        Game.Open("Dish_Ramen", "Dish_FriedRice_Variant");
+        Shift.Pick(1);
+        Frames.Run(1f);
+        var ramenJob = MealView.CurrentPlayerTask;
+        Shift.Dishes[0].transform.SetParent(null, true); // the dish in hand is not found on the tray
+
+        Shift.Pick(2);
+        Frames.Run(0.5f);
+
+        Assert.Null(Assert.Single(Game.Runner.Stacked).View);
+        Assert.Same(ramenJob, Game.Runner.Stacked[0].Task);
+        Assert.DoesNotContain("no longer wanted", Game.Log);
+
+        Shift.Leave(1);
+        Frames.Step();
+        Assert.Empty(Game.Runner.Stacked);
+        Assert.Equal("dish is no longer wanted", Game.Runner.Toast);
+    }
+
+    [Fact]
     public void Mode_Off_lets_go_of_the_stack_and_leaves_the_game_as_it_is()
     {
         Game.StackRamenUnderFriedRice();
