@@ -14,7 +14,7 @@ internal static class Hud
     private static readonly Color PanelBg = new(0.06f, 0.07f, 0.10f, 0.88f);
     private static readonly Color TextMain = new(0.96f, 0.96f, 0.98f, 1f);
     private static readonly Color TextDim = new(0.66f, 0.69f, 0.76f, 1f);
-    private static readonly Color AccentQueue = new(0.36f, 0.88f, 0.56f, 1f);
+    private static readonly Color AccentStack = new(0.36f, 0.88f, 0.56f, 1f);
     private static readonly Color AccentOff = new(0.62f, 0.64f, 0.7f, 1f);
 
     private static Texture2D? roundedTex;
@@ -49,7 +49,7 @@ internal static class Hud
         float s = Mathf.Clamp(DishQueuePlugin.HudScale.Value * Screen.height / 1080f, 0.6f, 3f);
         EnsureStyles(s);
         var mode = DishQueuePlugin.Mode.Value;
-        Color accent = mode == PickupMode.Stack ? AccentQueue : AccentOff;
+        Color accent = mode == PickupMode.Stack ? AccentStack : AccentOff;
 
         if (!GameHud.UseClassic)
         {

@@ -34,7 +34,7 @@ internal static class Patches
         }
     }
 
-    private static QueueRunner? R => QueueRunner.Instance;
+    private static QueueRunner? Runner => QueueRunner.Instance;
 
     /// <summary>
     /// Lifts the one-dish-in-hand rule: when the game refuses the interaction and the queue
@@ -52,7 +52,7 @@ internal static class Patches
 
             try
             {
-                if (R != null && R.ShouldLiftRestriction(__instance))
+                if (Runner != null && Runner.ShouldLiftRestriction(__instance))
                 {
                     __result = true;
                 }
@@ -71,7 +71,7 @@ internal static class Patches
         {
             try
             {
-                return R == null || R.BeforePickup(__instance); // false skips the game's original pickup
+                return Runner == null || Runner.BeforePickup(__instance); // false skips the game's original pickup
             }
             catch (System.Exception ex)
             {
@@ -84,7 +84,7 @@ internal static class Patches
         {
             try
             {
-                R?.AfterPickup(__instance);
+                Runner?.AfterPickup(__instance);
             }
             catch (System.Exception ex)
             {
@@ -102,13 +102,13 @@ internal static class Patches
         {
             try
             {
-                if (R == null)
+                if (Runner == null)
                 {
                     return true;
                 }
 
-                R.NoteGameCall("CancelPlayerServing");
-                if (R.InStackPickup)
+                Runner.NoteGameCall("CancelPlayerServing");
+                if (Runner.InStackPickup)
                 {
                     DishQueuePlugin.Logger.LogInfo("blocked CancelPlayerServing during an extra pickup");
                     return false;
@@ -129,13 +129,13 @@ internal static class Patches
         {
             try
             {
-                if (R == null)
+                if (Runner == null)
                 {
                     return true;
                 }
 
-                R.NoteGameCall("CancelPlayerCleanup");
-                if (R.InStackPickup)
+                Runner.NoteGameCall("CancelPlayerCleanup");
+                if (Runner.InStackPickup)
                 {
                     DishQueuePlugin.Logger.LogInfo("blocked CancelPlayerCleanup during an extra pickup");
                     return false;
@@ -160,13 +160,13 @@ internal static class Patches
         {
             try
             {
-                if (R == null)
+                if (Runner == null)
                 {
                     return true;
                 }
 
-                R.NoteGameCall("ReleaseTrayMeals");
-                if (R.InStackPickup)
+                Runner.NoteGameCall("ReleaseTrayMeals");
+                if (Runner.InStackPickup)
                 {
                     DishQueuePlugin.Logger.LogInfo("blocked ReleaseTrayMeals during an extra pickup");
                     return false;
@@ -191,7 +191,7 @@ internal static class Patches
         {
             try
             {
-                R?.OnServeQuery(customer, ref __result);
+                Runner?.OnServeQuery(customer, ref __result);
             }
             catch (System.Exception ex)
             {
@@ -202,7 +202,7 @@ internal static class Patches
 
     /// <summary>
     /// Steps the holding-meal sequence back-to-back instead of waiting between steps, when
-    /// fast tray animations are on and the queue mode is active. On any error the option
+    /// fast tray animations are on and the Stack mode is active. On any error the option
     /// is switched off.
     /// </summary>
     [HarmonyPatch]
@@ -294,7 +294,7 @@ internal static class Patches
     {
         private static void Prefix()
         {
-            try { R?.BeforeSave(); } catch (System.Exception) { }
+            try { Runner?.BeforeSave(); } catch (System.Exception) { }
         }
     }
 
@@ -303,7 +303,7 @@ internal static class Patches
     {
         private static void Prefix()
         {
-            try { R?.BeforeSave(); } catch (System.Exception) { }
+            try { Runner?.BeforeSave(); } catch (System.Exception) { }
         }
     }
 }

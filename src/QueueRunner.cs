@@ -292,8 +292,8 @@ namespace NivalisDishQueue
                     view.transform.localPosition = pendingLocalPos;
                     view.transform.localRotation = pendingLocalRot;
                 }
-                var rb0 = view.GetComponent<Rigidbody>();
-                if (rb0 != null) rb0.isKinematic = true;
+                var rb = view.GetComponent<Rigidbody>();
+                if (rb != null) rb.isKinematic = true;
                 Log("placed " + Pretty(view.name) + " in the hands myself (the hands animation did not)");
             }
 
@@ -408,11 +408,11 @@ namespace NivalisDishQueue
             // Last resort: search the queues of all venues.
             foreach (var v in Resources.FindObjectsOfTypeAll<Venue>())
             {
-                StaffTaskQueue qq = null;
-                try { qq = v != null ? v.CurrentTaskQueue : null; } catch { }
-                if (qq == null) continue;
-                var job = FindIn(qq, view, meal, dirty);
-                if (job != null) { cachedQueue = queue = qq; return job; }
+                StaffTaskQueue venueQueue = null;
+                try { venueQueue = v != null ? v.CurrentTaskQueue : null; } catch { }
+                if (venueQueue == null) continue;
+                var job = FindIn(venueQueue, view, meal, dirty);
+                if (job != null) { cachedQueue = queue = venueQueue; return job; }
             }
             return null;
         }
@@ -555,14 +555,14 @@ namespace NivalisDishQueue
             {
                 IGhostView gv;
                 if (!customer.TryGetLoadedView(out gv) || gv == null) return true;   // cannot tell here
-                var go = gv.TryCast<Component>();
-                if (go == null) return true;
+                var component = gv.TryCast<Component>();
+                if (component == null) return true;
                 PlayerManager pm;
                 if (!Singleton<PlayerManager>.InstanceExist(out pm) || pm.LocalPlayer == null || pm.LocalPlayer.Character == null) return true;
-                var fr = pm.LocalPlayer.Character.Focus;
-                var objs = fr != null ? fr.ObjectsInFocus : null;
+                var focus = pm.LocalPlayer.Character.Focus;
+                var objs = focus != null ? focus.ObjectsInFocus : null;
                 if (objs == null) return true;
-                var id = go.gameObject.GetInstanceID();
+                var id = component.gameObject.GetInstanceID();
                 for (var i = 0; i < objs.Count; i++)
                     if (objs[i] != null && objs[i].GetInstanceID() == id) return true;
                 return false;
