@@ -232,8 +232,7 @@ namespace NivalisDishQueue
             var cleaning = view.CanBeCleanedUp;
             var wasAServeJob = view.pickUpToServeTask != null;
             givenJob = null;
-            StaffTaskQueue queue;
-            var queuedJob = FindJob(view, cleaning, out queue);
+            var queuedJob = FindJob(view, cleaning, out _);
             if (!cleaning && !wasAServeJob && queuedJob != null)
             {
                 view.pickUpToServeTask = queuedJob;
